@@ -124,6 +124,7 @@ namespace VelroNo
             WqlEventQuery removeQuery = new WqlEventQuery("SELECT * FROM __InstanceDeletionEvent WITHIN 2 WHERE TargetInstance ISA 'Win32_USBHub'");
             removeWatcher = new ManagementEventWatcher(removeQuery);
             removeWatcher.EventArrived += new EventArrivedEventHandler(DeviceRemovedEvent);
+            removeWatcher.Start();
         }
 
         /*****************************************************************************
@@ -140,6 +141,7 @@ namespace VelroNo
             // Stops delivery of insertion events. An event already being handled keeps running on
             // its own thread.
             insertWatcher.Stop();
+            removeWatcher.Stop();
         }
 
         /*****************************************************************************
