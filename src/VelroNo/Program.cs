@@ -439,12 +439,18 @@ namespace VelroNo
             folder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.System) + @"\";
             fileOfFolder = folder + "PRT100_UI.ini";
 
-            // This delete is outside any try. If it throws, the spooler is never restarted by this
-            // method.
-            if (System.IO.File.Exists(fileOfFolder))
+            // A failing delete is only logged, so the spooler is still restarted below.
+            try
             {
-                EventLog.WriteEntry("DeletePRT100Files Try to delete file " + fileOfFolder, System.Diagnostics.EventLogEntryType.Information, 400);
-                System.IO.File.Delete(fileOfFolder);
+                if (System.IO.File.Exists(fileOfFolder))
+                {
+                    EventLog.WriteEntry("DeletePRT100Files Try to delete file " + fileOfFolder, System.Diagnostics.EventLogEntryType.Information, 400);
+                    System.IO.File.Delete(fileOfFolder);
+                }
+            }
+            catch (System.Exception e)
+            {
+                EventLog.WriteEntry("DeletePRT100Files Delete file error, probably is in use.", System.Diagnostics.EventLogEntryType.Information, 400);
             }
 
             // The first failing delete skips the remaining files in this block. The order is DLL,
@@ -480,10 +486,16 @@ namespace VelroNo
 
             try
             {
-                // A null destination with DELAY_UNTIL_REBOOT queues a delete for the next reboot.
-                // It applies only to fileOfFolder as last assigned, which is the BUD path unless
-                // an earlier delete threw.
-                NativeMethods.MoveFileEx(fileOfFolder, null, MoveFileFlags.MOVEFILE_DELAY_UNTIL_REBOOT);
+                // A null destination with DELAY_UNTIL_REBOOT queues a delete for the next reboot,
+                // for each driver file that is still there.
+                foreach (string extension in new string[] { "DLL", "GPD", "BUD" })
+                {
+                    fileOfFolder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.System) + @"\Spool\drivers\x64\3\PRT100Enhanced." + extension;
+                    if (System.IO.File.Exists(fileOfFolder) && !NativeMethods.MoveFileEx(fileOfFolder, null, MoveFileFlags.MOVEFILE_DELAY_UNTIL_REBOOT))
+                    {
+                        EventLog.WriteEntry("DeletePRT100Files MoveFileEx  error.", System.Diagnostics.EventLogEntryType.Information, 400);
+                    }
+                }
             }
             catch (System.Exception e)
             {
@@ -501,6 +513,7 @@ namespace VelroNo
             {
                 EventLog.WriteEntry("DeletePRT100Files Service start exception", System.Diagnostics.EventLogEntryType.Information, 400);
             }
+            sc.Dispose();
         }
 
         /*****************************************************************************
@@ -834,12 +847,14 @@ namespace VelroNo
                     sc.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Stopped);
                     sc.Start();
                     sc.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Running);
+                    sc.Dispose();
+
+                    // The watcher is stopped once the PRT-100 has been handled. Later insertions
+                    // are not seen until the service starts again.
+                    insertWatcher.Stop();
+                    EventLog.WriteEntry("Insert watcher stopped", System.Diagnostics.EventLogEntryType.Information, 400);
                 }
             }
-            // The watcher is stopped after the first insertion event, whether or not it was this
-            // device. Later insertions are not seen until the service starts again.
-            insertWatcher.Stop();
-            EventLog.WriteEntry("Insert watcher stopped", System.Diagnostics.EventLogEntryType.Information, 400);
         }
 
         /// <summary>
