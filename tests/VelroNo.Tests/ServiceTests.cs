@@ -70,8 +70,10 @@ public class ServiceTests : IDisposable
         Assert.False(Exists(@"SYSTEM\CurrentControlSet\Control\Print\Monitors\Midetia PR2 Language Monitor"));
     }
 
-    [Fact]
-    public void Command129DeletesThePRT100KeysThenItsFiles()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void Command129DeletesThePRT100KeysThenItsFiles(bool iniDenied)
     {
         Lay(PrintEnum + "KUBE", "FriendlyName", Kube);
         Lay(PrintEnum + "PR2", "FriendlyName", "Midetia PR2");
@@ -84,14 +86,26 @@ public class ServiceTests : IDisposable
         foreach (string file in files)
             File.WriteAllText(file, "");
 
-        using (Service service = new Service())
-            service.Send(129);
+        // An immutable file cannot be deleted, not even by root. Mono splits the arguments as a shell does.
+        if (iniDenied)
+            Run("chattr", @"+i \\PRT100_UI.ini");
+        try
+        {
+            using (Service service = new Service())
+                service.Send(129);
+        }
+        finally
+        {
+            if (iniDenied)
+                Run("chattr", @"-i \\PRT100_UI.ini");
+        }
 
         Assert.False(Exists(PrintEnum + "KUBE") || Exists(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Print\PrinterMigration\1"));
         Assert.True(Exists(PrintEnum + "PR2"));
         Assert.False(Exists(Usb + "VID_0B3C&PID_0017"));
         Assert.False(Exists(@"SYSTEM\CurrentControlSet\Control\Print\Environments\Windows x64\Print Processors\POSPrintPROCESS"));
-        Assert.DoesNotContain(files, File.Exists);
+        Assert.DoesNotContain(files.Skip(iniDenied ? 1 : 0), File.Exists);
+        Assert.Equal(iniDenied, Logged("DeletePRT100Files Delete file error"));
     }
 
     [Fact]
@@ -123,18 +137,18 @@ public class ServiceTests : IDisposable
     }
 
     [Fact]
-    public void InsertOfAnotherDeviceOnlyStopsTheInsertWatcher()
+    public void InsertOfAnotherDeviceKeepsWatchingForThePRT100()
     {
         Lay(KubeCopies[0], "Attributes", 0);
 
         using (Service service = new Service())
         {
             Plug("1d6b", "0002", "S2");
-            Assert.True(WaitFor(() => Logged("Insert watcher stopped")));
+            Assert.True(WaitFor(() => Logged("Device Insert Event")));
+            Assert.Equal(0, Open(KubeCopies[0]).GetValue("Attributes"));
+            Plug("0b3c", "0017", "S1");
+            Assert.True(WaitFor(() => Logged("Modify Registry info for Kube")));
         }
-
-        Assert.Equal(0, Open(KubeCopies[0]).GetValue("Attributes"));
-        Assert.False(Logged("PRT100 Inserted"));
     }
 
     [Fact]
@@ -161,8 +175,8 @@ public class ServiceTests : IDisposable
     [Fact]
     public void InstallutilRunsTheServiceInstaller()
     {
-        Assert.Contains("OnAfterInstall", Run("/usr/lib/mono/4.5/installutil.exe VelroNo.exe"));
-        Assert.Contains("OnAfterUninstall", Run("/usr/lib/mono/4.5/installutil.exe /u VelroNo.exe"));
+        Assert.Contains("OnAfterInstall", Run("mono", "/usr/lib/mono/4.5/installutil.exe VelroNo.exe"));
+        Assert.Contains("OnAfterUninstall", Run("mono", "/usr/lib/mono/4.5/installutil.exe /u VelroNo.exe"));
     }
 
     void Lay(string key, string name = null, object value = null)
@@ -208,9 +222,9 @@ public class ServiceTests : IDisposable
         return condition();
     }
 
-    static string Run(string arguments)
+    static string Run(string command, string arguments)
     {
-        using (Process process = Process.Start(new ProcessStartInfo("mono", arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
+        using (Process process = Process.Start(new ProcessStartInfo(command, arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
         {
             string output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
