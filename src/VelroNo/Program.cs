@@ -490,7 +490,7 @@ namespace VelroNo
                 // for each driver file that is still there.
                 foreach (string extension in new string[] { "DLL", "GPD", "BUD" })
                 {
-                    fileOfFolder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.System) + @"\Spool\drivers\x64\3\PRT100Enhanced." + extension;
+                    fileOfFolder = folder + @"Spool\drivers\x64\3\PRT100Enhanced." + extension;
                     if (System.IO.File.Exists(fileOfFolder) && !NativeMethods.MoveFileEx(fileOfFolder, null, MoveFileFlags.MOVEFILE_DELAY_UNTIL_REBOOT))
                     {
                         EventLog.WriteEntry("DeletePRT100Files MoveFileEx  error.", System.Diagnostics.EventLogEntryType.Information, 400);
