@@ -386,7 +386,6 @@ namespace VelroNo
             EventLog.WriteEntry("DeletePR2ScanKeys Start", System.Diagnostics.EventLogEntryType.Information, 400);
 
             RegKey = Registry.LocalMachine;
-            StringCollection subKeyToDeleteList = new StringCollection();
 
             RegKey2 = RegKey.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\USB", RegistryKeyPermissionCheck.ReadWriteSubTree);
 
